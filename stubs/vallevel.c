@@ -5,10 +5,13 @@
 #define _GNU_SOURCE
 #include <libpff.h>
 #include <cjson/cJSON.h>
+#include <errno.h>
 #include <stdarg.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
+#include <time.h>
 
 typedef libpff_item_t item;
 typedef struct pst { uint64_t id; libpff_file_t *f; struct pst *next; } pst;
@@ -253,6 +256,17 @@ static libpff_file_t *find(uint64_t handle) {
     return NULL;
 }
 
+const char *mt_version(void) {
+    static char v[64];
+    snprintf(v, sizeof v, "vallevel-stub 1.0 (libpff %s)", libpff_get_version());
+    return v;
+}
+
+int mt_licence(const char *key, char **out) {
+    if (!key || !*key) return fail(2, "PST-U001", out, "no licence key given");
+    return fail(5, "PST-L001", out, "licence key not accepted: this build grants no licence");
+}
+
 int mt_open(const char *path, uint64_t *handle, char **out) {
     libpff_file_t *f = open_pst(path);
     item *store = NULL, *root = NULL;
@@ -341,6 +355,108 @@ int mt_attachment(uint64_t handle, uint32_t nid, uint32_t index, char **name, ui
     libpff_item_free(&a, NULL);
     libpff_item_free(&m, NULL);
     return answer(j, 0, name);
+}
+
+typedef struct { long items, written; const char *out; cJSON *outputs, *warnings; } run;
+
+static void count_item(item *m, uint32_t nid, void *ctx) { ((run *)ctx)->items++; }
+
+static void address(FILE *o, cJSON *p) {
+    const char *email = cJSON_GetStringValue(cJSON_GetObjectItem(p, "email"));
+    fprintf(o, email ? "%s <%s>" : "%s", cJSON_GetStringValue(cJSON_GetObjectItem(p, "name")), email);
+}
+
+// One message as <nid>.eml: headers, a blank line, the plain body.
+static void export_item(item *m, uint32_t nid, void *ctx) {
+    run *k = ctx;
+    char path[4096], when[64];
+    k->items++;
+    snprintf(path, sizeof path, "%s/%u.eml", k->out, nid);
+    FILE *o = fopen(path, "wb");
+    if (!o) {
+        cJSON *w = cJSON_CreateObject();
+        cJSON_AddStringToObject(w, "code", "PST-W001");
+        cJSON_AddStringToObject(w, "message", strerror(errno));
+        cJSON_AddStringToObject(w, "item", path);
+        cJSON_AddItemToArray(k->warnings, w);
+        return;
+    }
+    cJSON *j = message(m, nid), *x, *date = cJSON_GetObjectItem(j, "date");
+    fputs("From: ", o);
+    address(o, cJSON_GetObjectItem(j, "from"));
+    for (int cc = 0; cc < 2; cc++) {
+        int first = 1;
+        cJSON_ArrayForEach(x, cJSON_GetObjectItem(j, cc ? "cc" : "to")) {
+            fputs(!first ? ", " : cc ? "\r\nCc: " : "\r\nTo: ", o);
+            address(o, x);
+            first = 0;
+        }
+    }
+    fprintf(o, "\r\nSubject: %s\r\n", cJSON_GetStringValue(cJSON_GetObjectItem(j, "subject")));
+    if (date) {
+        time_t t = date->valuedouble;
+        strftime(when, sizeof when, "%a, %d %b %Y %H:%M:%S +0000", gmtime(&t));
+        fprintf(o, "Date: %s\r\n", when);
+    }
+    fputs("MIME-Version: 1.0\r\nContent-Type: text/plain; charset=utf-8\r\n\r\n", o);
+    const char *text = cJSON_GetStringValue(cJSON_GetObjectItem(j, "body"));
+    if (text) fputs(text, o);
+    fclose(o);
+    cJSON_Delete(j);
+    cJSON_AddItemToArray(k->outputs, x = cJSON_CreateObject());
+    cJSON_AddStringToObject(x, "path", path);
+    k->written++;
+}
+
+static int kit(cJSON *r, run *k, char **out) {
+    static const char *licensed[] = { "repair", "merge", "split", "dedup", "import", "convert" };
+    const char *op = cJSON_GetStringValue(cJSON_GetObjectItem(r, "op")),
+               *format = cJSON_GetStringValue(cJSON_GetObjectItem(r, "format"));
+    cJSON *ins = cJSON_GetObjectItem(r, "inputs"), *one = cJSON_GetObjectItem(r, "input"), *x;
+    for (int i = 0; op && i < 6; i++)
+        if (!strcmp(op, licensed[i]))
+            return fail(5, "PST-L002", out, "%s writes PST files and needs a licence; none is granted", op);
+    int export = op && !strcmp(op, "export");
+    if (!export && !(op && !strcmp(op, "inspect")))
+        return fail(2, "PST-U001", out, "unknown op: %s", op ? op : "(none)");
+    if (cJSON_IsString(one)) {
+        ins = cJSON_AddArrayToObject(r, "inputs");
+        cJSON_AddItemToArray(ins, cJSON_CreateString(one->valuestring));
+    }
+    if (!cJSON_GetArraySize(ins)) return fail(2, "PST-U001", out, "%s: no input", op);
+    if (export && format && strcmp(format, "eml")) return fail(2, "PST-U001", out, "unknown format: %s", format);
+    if (export && !k->out) return fail(2, "PST-U001", out, "export: no out");
+    if (export && mkdir(k->out, 0777) && errno != EEXIST)
+        return fail(1, "PST-W002", out, "cannot create %s: %s", k->out, strerror(errno));
+    cJSON_ArrayForEach(x, ins) {
+        libpff_file_t *f = open_pst(x->valuestring);
+        item *root = NULL;
+        if (!f) return fail(1, "PST-R001", out, "cannot open %s as a PST file", x->valuestring);
+        if (libpff_file_get_root_folder(f, &root, NULL) == 1) walk(root, 1, export ? export_item : count_item, k);
+        libpff_item_free(&root, NULL);
+        close_pst(f);
+    }
+    int warned = cJSON_GetArraySize(k->warnings) > 0;
+    cJSON *o = cJSON_CreateObject(), *counts;
+    cJSON_AddStringToObject(o, "status", warned ? "warnings" : "ok");
+    cJSON_AddItemToObject(o, "warnings", k->warnings);
+    cJSON_AddItemToObject(o, "errors", cJSON_CreateArray());
+    cJSON_AddItemToObject(o, "outputs", k->outputs);
+    k->warnings = k->outputs = NULL;
+    counts = cJSON_AddObjectToObject(o, "counts");
+    cJSON_AddNumberToObject(counts, "input_items", k->items);
+    if (export) cJSON_AddNumberToObject(counts, "output_items", k->written);
+    return answer(o, warned ? 3 : 0, out);
+}
+
+int mt_run(const char *request, char **out) {
+    cJSON *r = cJSON_Parse(request);
+    run k = { 0, 0, cJSON_GetStringValue(cJSON_GetObjectItem(r, "out")), cJSON_CreateArray(), cJSON_CreateArray() };
+    int code = kit(r, &k, out);
+    cJSON_Delete(k.outputs);
+    cJSON_Delete(k.warnings);
+    cJSON_Delete(r);
+    return code;
 }
 
 void mt_close(uint64_t handle) {
