@@ -26,7 +26,7 @@ var m = pst.Message(first[0].Nid);
 Console.WriteLine($"\n{m.Subject}");
 Console.WriteLine($"To: {string.Join(", ", m.To.Select(p => p.Name))}");
 if (m.Cc.Count > 0) Console.WriteLine($"Cc: {string.Join(", ", m.Cc.Select(p => p.Name))}");
-foreach (var line in (m.Body ?? "").Split('\n').Take(5))
+foreach (var line in (m.Body ?? "").Split('\n').Where(l => l.Trim().Length > 0).Take(5))
     Console.WriteLine($"  {line.TrimEnd()}");
 foreach (var a in m.Attachments)
     Console.WriteLine($"Attachment: {a.Filename} ({a.Size} bytes)");
