@@ -6,6 +6,7 @@
 #include <libpff.h>
 #include <cjson/cJSON.h>
 #include <errno.h>
+#include <pthread.h>
 #include <stdarg.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -17,6 +18,7 @@ typedef libpff_item_t item;
 typedef struct pst { uint64_t id; libpff_file_t *f; struct pst *next; } pst;
 static pst *open_files;
 static uint64_t last_id;
+static pthread_mutex_t files_lock = PTHREAD_MUTEX_INITIALIZER; // guards the two above
 
 // A failure: the exit code, and {"error":{...}} as the answer.
 static int fail(int code, const char *id, char **out, const char *fmt, ...) {
@@ -251,9 +253,12 @@ static void close_pst(libpff_file_t *f) {
 }
 
 static libpff_file_t *find(uint64_t handle) {
-    for (pst *p = open_files; p; p = p->next)
-        if (p->id == handle) return p->f;
-    return NULL;
+    libpff_file_t *f = NULL;
+    pthread_mutex_lock(&files_lock);
+    for (pst *p = open_files; p && !f; p = p->next)
+        if (p->id == handle) f = p->f;
+    pthread_mutex_unlock(&files_lock);
+    return f;
 }
 
 const char *mt_version(void) {
@@ -283,8 +288,10 @@ int mt_open(const char *path, uint64_t *handle, char **out) {
     libpff_item_free(&store, NULL);
     libpff_item_free(&root, NULL);
     pst *p = malloc(sizeof *p);
+    pthread_mutex_lock(&files_lock);
     *p = (pst){ ++last_id, f, open_files };
     open_files = p;
+    pthread_mutex_unlock(&files_lock);
     *handle = p->id;
     return answer(o, 0, out);
 }
@@ -460,14 +467,17 @@ int mt_run(const char *request, char **out) {
 }
 
 void mt_close(uint64_t handle) {
+    pst *gone = NULL;
+    pthread_mutex_lock(&files_lock);
     for (pst **p = &open_files; *p; p = &(*p)->next)
         if ((*p)->id == handle) {
-            pst *gone = *p;
+            gone = *p;
             *p = gone->next;
-            close_pst(gone->f);
-            free(gone);
-            return;
+            break;
         }
+    pthread_mutex_unlock(&files_lock);
+    if (gone) close_pst(gone->f);
+    free(gone);
 }
 
 void mt_free(char *p) { free(p); }
