@@ -33,7 +33,7 @@ public sealed class PstFile : IDisposable {
     }
 
     internal T Call<T>(Dictionary<string, object?> request) {
-        if (_handle == 0) throw new VallevelException(6, "PST-U002", "this file is closed");
+        if (_handle == 0) throw new VallevelException(Kit.UnknownHandle, "PST-U002", "this file is closed");
         var text = JsonSerializer.Serialize(request);
         int code = Native.mt_call(_handle, text, out nint p);
         return Native.Answer<T>(code, Native.Take(p));
@@ -71,7 +71,7 @@ public sealed class PstFile : IDisposable {
     /// message declared it (path and all — do not write bytes to a path built
     /// from it); index as in Message.Attachments.</summary>
     public (string Name, byte[] Data) Attachment(uint nid, uint index) {
-        if (_handle == 0) throw new VallevelException(6, "PST-U002", "this file is closed");
+        if (_handle == 0) throw new VallevelException(Kit.UnknownHandle, "PST-U002", "this file is closed");
         int code = Native.mt_attachment(_handle, nid, index, out nint namep, out nint ptr, out nuint len);
         string name = Native.Take(namep);
         var data = Array.Empty<byte>();
