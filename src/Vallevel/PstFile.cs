@@ -76,7 +76,7 @@ public sealed class PstFile : IDisposable {
         string name = Native.Take(namep);
         var data = Array.Empty<byte>();
         if (ptr != nint.Zero) {
-            data = new byte[(long)len];
+            data = new byte[len];
             Marshal.Copy(ptr, data, 0, data.Length);
             Native.mt_free_bytes(ptr, len);
         }
